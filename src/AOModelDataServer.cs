@@ -168,6 +168,9 @@ namespace Belnelia.SupplyChain.PIMS.PimsModelData.AODataServer
                         break;
                     case 1: // stopEvent. All done.
                         stop = true;
+                        // The event is auto-reset, so this wait may have taken the signal meant
+                        // for Main; set it again so Main's wait ends too.
+                        this.stopEvent.Set();
                         break;
                     case EventWaitHandle.WaitTimeout: // half second interval has elapsed.  Check for timeout.
                         DateTime lastKeep;
