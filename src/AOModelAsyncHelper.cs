@@ -386,10 +386,12 @@ namespace Belnelia.SupplyChain.PIMS.PimsModelData.AODataServer
         /// </summary>
         private void GetListTableReferences(string listTable, out string[] names, out string[][] tableRefs)
         {
-            DataTable[] tables = this.selectedModel.Tables.Tables.Cast<DataTable>().ToArray();
+            DataTable[] tables = this.selectedModel.Tables.Tables.Cast<DataTable>().Where(table => table.TableName != listTable).ToArray();
+            // Each table's row tags are read once, not once for every tag of the list.
+            string[][] tableTags = tables.Select(RowTags).ToArray();
             string[] tags = RowTags(this.selectedModel.Tables.Tables[listTable]);
             names = tags;
-            tableRefs = tags.Select(tag => tables.Where(table => table.TableName != listTable && (table.Columns.Contains(tag) || RowTags(table).Contains(tag)))
+            tableRefs = tags.Select(tag => tables.Where((table, i) => table.Columns.Contains(tag) || tableTags[i].Contains(tag))
                 .Select(table => table.TableName).ToArray()).ToArray();
         }
 

@@ -72,12 +72,15 @@ namespace BelneLia.Psc.PimsModelContainer
                 file.ReadXml(caseFiles[i]);
                 DataTable sheet = file.Tables[caseSheets[i]];
                 file.Tables.Remove(sheet);
-                foreach (DataTable table in file.Tables)
+                if (markDuplicateRowsColsAsErrors)
                 {
-                    IGrouping<object, DataRow> repeated = table.Rows.Cast<DataRow>().GroupBy(row => row[0]).FirstOrDefault(rows => rows.Count() > 1);
-                    if (markDuplicateRowsColsAsErrors && repeated != null)
+                    foreach (DataTable table in file.Tables)
                     {
-                        throw new InvalidOperationException(string.Format("Table {0} repeats the row {1}.", table.TableName, repeated.Key));
+                        IGrouping<object, DataRow> repeated = table.Rows.Cast<DataRow>().GroupBy(row => row[0]).FirstOrDefault(rows => rows.Count() > 1);
+                        if (repeated != null)
+                        {
+                            throw new InvalidOperationException(string.Format("Table {0} repeats the row {1}.", table.TableName, repeated.Key));
+                        }
                     }
                 }
                 foreach (DataRow row in sheet.Rows)
