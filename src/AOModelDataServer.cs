@@ -216,63 +216,71 @@ namespace Belnelia.SupplyChain.PIMS.PimsModelData.AODataServer
 
         #region Callback event handlers
         /// <summary>
-        /// Each notifier forwards to the caller's callback channel. Events raised before Connect or
-        /// after Disconnect are dropped.
+        /// Each notifier forwards to the caller's callback channel, read once since Disconnect may
+        /// clear it meanwhile. Events raised before Connect or after Disconnect are dropped.
         /// </summary>
         private void OnNotifyMessage(int status, string strMessage)
         {
-            if (this.callback != null)
+            IAOModelDataCallback callback = this.callback;
+            if (callback != null)
             {
-                this.callback.NotifyMessage(status, strMessage);
+                callback.NotifyMessage(status, strMessage);
             }
         }
         private void OnAddNewLine()
         {
-            if (this.callback != null)
+            IAOModelDataCallback callback = this.callback;
+            if (callback != null)
             {
-                this.callback.AddNewLine();
+                callback.AddNewLine();
             }
         }
         private void OnNotifyErrorAssistant(string strErrorCode, string strErrorMsg, int nTableCount, string strTableArray, string strErrorRow, string strErrorCol, string strCurModel, int nCurModelType)
         {
-            if (this.callback != null)
+            IAOModelDataCallback callback = this.callback;
+            if (callback != null)
             {
-                this.callback.NotifyErrorAssistant(strErrorCode, strErrorMsg, nTableCount, strTableArray, strErrorRow, strErrorCol, strCurModel, nCurModelType);
+                callback.NotifyErrorAssistant(strErrorCode, strErrorMsg, nTableCount, strTableArray, strErrorRow, strErrorCol, strCurModel, nCurModelType);
             }
         }
         private void OnLoadDataEnded(int[] nCases, bool bLoadError, bool bCanceled, string errorMessage)
         {
-            if (this.callback != null)
+            IAOModelDataCallback callback = this.callback;
+            if (callback != null)
             {
-                this.callback.LoadDataEnded(nCases, bLoadError, bCanceled, errorMessage);
+                callback.LoadDataEnded(nCases, bLoadError, bCanceled, errorMessage);
             }
         }
         private void OnLoadCasesEnded(int[] nCases, bool bLoadError, bool bCanceled, string errorMessage)
         {
-            if (this.callback != null)
+            IAOModelDataCallback callback = this.callback;
+            if (callback != null)
             {
-                this.callback.LoadCasesEnded(nCases, bLoadError, bCanceled, errorMessage);
+                callback.LoadCasesEnded(nCases, bLoadError, bCanceled, errorMessage);
             }
         }
         private void OnValidateModelEnded(string[] newTables, bool bValidateError, bool bCanceled, string errorMessage)
         {
-            if (this.callback != null)
+            IAOModelDataCallback callback = this.callback;
+            if (callback != null)
             {
-                this.callback.ValidateModelEnded(newTables, bValidateError, bCanceled, errorMessage);
+                callback.ValidateModelEnded(newTables, bValidateError, bCanceled, errorMessage);
             }
         }
         private void OnGenerateModelEnded(bool bGenerateError, bool bCanceled, string errorMessage)
         {
-            if (this.callback != null)
+            IAOModelDataCallback callback = this.callback;
+            if (callback != null)
             {
-                this.callback.GenerateModelEnded(bGenerateError, bCanceled, errorMessage);
+                callback.GenerateModelEnded(bGenerateError, bCanceled, errorMessage);
             }
         }
         private void OnProcessCasesEnded(string[] newTables, int[] nGeneratedCases, bool bProcessError, bool bCanceled, string errorMessage)
         {
-            if (this.callback != null)
+            IAOModelDataCallback callback = this.callback;
+            if (callback != null)
             {
-                this.callback.ProcessCasesEnded(newTables, nGeneratedCases, bProcessError, bCanceled, errorMessage);
+                callback.ProcessCasesEnded(newTables, nGeneratedCases, bProcessError, bCanceled, errorMessage);
             }
         }
 

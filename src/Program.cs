@@ -146,9 +146,11 @@ namespace Belnelia.SupplyChain.PIMS.PimsModelData.AODataServer
 
                 Trace.WriteLine("AOModelDataServer is closing. Stop event recieved. Terminating model data server process.");
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Every failure ends the process quietly, and cleanup happens in finally.
+                // A failure is traced and gives a non-zero exit code; cleanup happens in finally.
+                Trace.WriteLine(string.Format("AOModelDataServer failed: {0}", ex));
+                Environment.ExitCode = 1;
                 return;
             }
             finally
