@@ -103,17 +103,15 @@ namespace Belnelia.SupplyChain.PIMS.PimsModelData.AODataServer
                 binding.ReceiveTimeout = binding_ReceiveTimeout;
                 binding.SendTimeout = binding_SendTimeout;
                 // Set binding buffer size and item sizes etc to max values.
-                int maxValue = int.MaxValue;
-                long maxLongValue = maxValue;
-                binding.ReaderQuotas.MaxArrayLength = maxValue;
-                binding.ReaderQuotas.MaxBytesPerRead = maxValue;
+                binding.ReaderQuotas.MaxArrayLength = int.MaxValue;
+                binding.ReaderQuotas.MaxBytesPerRead = int.MaxValue;
                 binding.ReaderQuotas.MaxDepth = 32768;          // 2^15
-                binding.ReaderQuotas.MaxNameTableCharCount = maxValue;
-                binding.ReaderQuotas.MaxStringContentLength = maxValue;
-                binding.MaxBufferPoolSize = maxLongValue;
-                binding.MaxBufferSize = maxValue;
+                binding.ReaderQuotas.MaxNameTableCharCount = int.MaxValue;
+                binding.ReaderQuotas.MaxStringContentLength = int.MaxValue;
+                binding.MaxBufferPoolSize = int.MaxValue;
+                binding.MaxBufferSize = int.MaxValue;
                 binding.MaxConnections = 32;
-                binding.MaxReceivedMessageSize = maxLongValue;
+                binding.MaxReceivedMessageSize = int.MaxValue;
 
                 host.AddServiceEndpoint(typeof(IAOModelData), binding,
                     baseURI);
@@ -137,7 +135,7 @@ namespace Belnelia.SupplyChain.PIMS.PimsModelData.AODataServer
                 // within 6 minutes, the process ends.
                 if (!EventWaitHandle.SignalAndWait(startedEvent, continueEvent, TimeSpan.FromMinutes(6), true))
                 {
-                    Trace.WriteLine(string.Format("AOModelDataServer is closing. Continue signal not recieved from parent process within 6 minutes."));
+                    Trace.WriteLine("AOModelDataServer is closing. Continue signal not recieved from parent process within 6 minutes.");
                     throw new ApplicationException("Continue signal not recieved from parent process within 6 minutes.");
                 }
 
