@@ -418,9 +418,10 @@ namespace Belnelia.SupplyChain.PIMS.PimsModelData.AODataServer
             {
                 this.lastKeepAlive = DateTime.UtcNow;
             }
-            if (this.callback != null)
+            IAOModelDataCallback callback = this.callback;
+            if (callback != null)
             {
-                this.callback.KeepAlive();
+                callback.KeepAlive();
             }
         }
 
